@@ -85,6 +85,15 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             if (string.IsNullOrWhiteSpace(filter))
                 return new FilterExpression();
 
+            // Каждая закрывающая скобка должна иметь открывающую пару левее себя
+            int depth = 0;
+            foreach (var c in filter)
+            {
+                if (c == '(') depth++;
+                else if (c == ')' && --depth < 0)
+                    throw new ArgumentException("Несбалансированные скобки в выражении фильтрации");
+            }
+
             // Проверяем, является ли выражение группой в скобках
             if (filter.StartsWith("("))
             {
@@ -99,8 +108,8 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                     else if (filter[closingParenPos] == ')') balance--;
                 }
 
-                // Only an unclosed group is detected here; extra closing parentheses later in the
-                // text are not checked at this point.
+                // An unclosed group is detected here; an extra closing parenthesis is caught at the
+                // top of Parse.
                 if (balance != 0)
                 {
                     throw new ArgumentException("Несбалансированные скобки в выражении фильтрации");
@@ -156,7 +165,7 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             }
 
             // Разбираем логические выражения второго уровня (самый низкий приоритет)
-            if (filter.Contains(" and "))
+            if (filter.Contains(" and ") && SplitByOperator(filter, " and ").Count > 1)
             {
                 // Splitting on and before or gives and the lower precedence: "A or B and C" parses
                 // as (A or B) and C.
@@ -170,7 +179,7 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                 };
             }
 
-            if (filter.Contains(" or "))
+            if (filter.Contains(" or ") && SplitByOperator(filter, " or ").Count > 1)
             {
                 var parts = SplitByOperator(filter, " or ");
                 return new FilterExpression
@@ -224,9 +233,9 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             // Убираем кавычки из значения
             if (value.StartsWith("'") && value.EndsWith("'"))
             {
-                // Only one pair of enclosing single quotes is stripped; inner quotes stay in the
-                // value.
-                value = value.Substring(1, value.Length - 2);
+                // Only one pair of enclosing single quotes is stripped; a doubled inner quote, as
+                // FilterWriter writes it, reads back as one.
+                value = value.Substring(1, value.Length - 2).Replace("''", "'");
             }
 
             // Проверяем, является ли значение строкой "null" (без учета регистра)

@@ -48,10 +48,6 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                 {
                     return $"{expr.PropertyName} fts {valStr}";
                 }
-                else if (op == "contains" || op == "startswith" || op == "endswith")
-                {
-                    return $"{op}({expr.PropertyName}, {valStr})";
-                }
                 else
                 {
                     return $"{expr.PropertyName} {op} {valStr}";
