@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq.Expressions;
 
 namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
@@ -82,10 +83,10 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             }
 
             // Применяем регистронезависимое сравнение если включено
-            if (filter.CaseInsensitive && property.Type == typeof(string))
+            if (filter.CaseInsensitive && property.Type == typeof(string) && filter.Value != null)
             {
-                // Only reached for string properties, so gt and lt in the case-insensitive branch
-                // compare lowered strings.
+                // Only reached for string properties with a value, so gt and lt in the
+                // case-insensitive branch compare lowered strings, and null stays a plain comparison.
                 return BuildCaseInsensitiveComparisonExpression(filter, property, constant);
             }
 
@@ -93,10 +94,10 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             {
                 "eq" => Expression.Equal(property, constant),
                 "ne" => Expression.NotEqual(property, constant),
-                "gt" => Expression.GreaterThan(property, constant),
-                "ge" => Expression.GreaterThanOrEqual(property, constant),
-                "lt" => Expression.LessThan(property, constant),
-                "le" => Expression.LessThanOrEqual(property, constant),
+                "gt" => BuildOrderComparison(Expression.GreaterThan, property, constant),
+                "ge" => BuildOrderComparison(Expression.GreaterThanOrEqual, property, constant),
+                "lt" => BuildOrderComparison(Expression.LessThan, property, constant),
+                "le" => BuildOrderComparison(Expression.LessThanOrEqual, property, constant),
                 "contains" => BuildContainsExpression(property, constant),
                 "startswith" => BuildStartsWithExpression(property, constant),
                 "endswith" => BuildEndsWithExpression(property, constant),
@@ -109,8 +110,6 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
         {
             var toLowerMethod = typeof(string).GetMethod("ToLower", Type.EmptyTypes);
             var loweredProperty = Expression.Call(property, toLowerMethod!);
-            // The constant is lowered inside the expression, so a null constant from a "null"
-            // value fails here when evaluated in memory.
             var loweredConstant = Expression.Call(constant, toLowerMethod!);
 
             return filter.Operator.ToLower() switch
@@ -121,12 +120,25 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                 "startswith" => BuildStartsWithExpression(loweredProperty, loweredConstant),
                 "endswith" => BuildEndsWithExpression(loweredProperty, loweredConstant),
                 "fts" => BuildContainsExpression(loweredProperty, loweredConstant),
-                "gt" => Expression.GreaterThan(loweredProperty, loweredConstant),
-                "ge" => Expression.GreaterThanOrEqual(loweredProperty, loweredConstant),
-                "lt" => Expression.LessThan(loweredProperty, loweredConstant),
-                "le" => Expression.LessThanOrEqual(loweredProperty, loweredConstant),
+                "gt" => BuildOrderComparison(Expression.GreaterThan, loweredProperty, loweredConstant),
+                "ge" => BuildOrderComparison(Expression.GreaterThanOrEqual, loweredProperty, loweredConstant),
+                "lt" => BuildOrderComparison(Expression.LessThan, loweredProperty, loweredConstant),
+                "le" => BuildOrderComparison(Expression.LessThanOrEqual, loweredProperty, loweredConstant),
                 _ => throw new ArgumentException($"Неподдерживаемый оператор сравнения: {filter.Operator}")
             };
+        }
+
+        /// <summary>
+        /// Strings have no order operators, so their CompareTo result is compared with 0 instead,
+        /// as the keyset filter does; other types are compared directly.
+        /// </summary>
+        private static Expression BuildOrderComparison(Func<Expression, Expression, BinaryExpression> compare, Expression property, Expression constant)
+        {
+            if (property.Type != typeof(string))
+                return compare(property, constant);
+
+            var compareToMethod = typeof(string).GetMethod("CompareTo", new[] { typeof(string) });
+            return compare(Expression.Call(property, compareToMethod!, constant), Expression.Constant(0));
         }
 
         /// <summary>
@@ -185,9 +197,9 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             {
                 if (value is string dateStr)
                 {
-                    // Parsing uses the current culture, so the same date text can read differently
-                    // on other machines.
-                    return DateTime.Parse(dateStr);
+                    // Parsing uses the invariant culture, so the same date text reads alike on every
+                    // machine.
+                    return DateTime.Parse(dateStr, CultureInfo.InvariantCulture);
                 }
             }
 
@@ -196,7 +208,7 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             {
                 if (value is string dateStr)
                 {
-                    return DateTimeOffset.Parse(dateStr);
+                    return DateTimeOffset.Parse(dateStr, CultureInfo.InvariantCulture);
                 }
             }
 
@@ -209,24 +221,23 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             // Обрабатываем числовые типы
             if (actualTargetType == typeof(decimal))
             {
-                // Number parsing also uses the current culture, so a decimal separator may be
-                // rejected or misread.
-                return decimal.Parse(value.ToString()!);
+                // Number parsing also uses the invariant culture, so the decimal separator is a dot.
+                return decimal.Parse(value.ToString()!, CultureInfo.InvariantCulture);
             }
 
             if (actualTargetType == typeof(int))
             {
-                return int.Parse(value.ToString()!);
+                return int.Parse(value.ToString()!, CultureInfo.InvariantCulture);
             }
 
             if (actualTargetType == typeof(double))
             {
-                return double.Parse(value.ToString()!);
+                return double.Parse(value.ToString()!, CultureInfo.InvariantCulture);
             }
 
             if (actualTargetType == typeof(float))
             {
-                return float.Parse(value.ToString()!);
+                return float.Parse(value.ToString()!, CultureInfo.InvariantCulture);
             }
 
             // Обрабатываем Guid
