@@ -158,14 +158,14 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                 else if (op == "or")
                 {
                     // An or can only move as a whole: "a or b" with just a extracted cannot be
-                    // split into two ANDed halves, so mixed cases stay whole in the remainder. Its
-                    // children are left unrenamed there.
-                    if (remainingSubs.Count == expr.SubExpressions.Count)
+                    // split into two ANDed halves, so mixed cases stay whole in the remainder, with
+                    // their mapped fields renamed.
+                    if (extractedSubs.Count == 0)
                     {
                         // No children extracted
                         return (expr, null);
                     }
-                    else if (extractedSubs.Count == expr.SubExpressions.Count)
+                    else if (remainingSubs.Count == 0)
                     {
                         // All children are extracted, so the OR node can be fully extracted
                         return (null, CreateLogical(op, extractedSubs));
@@ -173,14 +173,18 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                     else
                     {
                         // Mixed children, must keep the OR node in the remainder to preserve logic
-                        return (expr, null);
+                        return (KeepWhole(expr, propertyMap), null);
                     }
                 }
                 else if (op == "not")
                 {
-                    // Expects a single child; if the child itself split into both parts, only the
-                    // remaining part is kept and the extracted part is dropped.
-                    if (remainingSubs.Count > 0)
+                    // Expects a single child; if the child itself split into both parts, the not
+                    // stays whole in the remainder, as a mixed or does.
+                    if (remainingSubs.Count > 0 && extractedSubs.Count > 0)
+                    {
+                        return (KeepWhole(expr, propertyMap), null);
+                    }
+                    else if (remainingSubs.Count > 0)
                     {
                         var remaining = new FilterExpression { IsLogicalOperator = true, Operator = op, SubExpressions = remainingSubs };
                         return (remaining, null);
@@ -223,6 +227,15 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             }
 
             return (null, null);
+        }
+
+        /// <summary>
+        /// A node kept whole in the remainder gets its mapped fields renamed, as extracted leaves
+        /// are.
+        /// </summary>
+        private static FilterExpression KeepWhole(FilterExpression expr, IDictionary<string, string>? propertyMap)
+        {
+            return propertyMap == null ? expr : FilterMapper.MapExpression(expr, propertyMap)!;
         }
 
         private static FilterExpression? CreateLogical(string op, List<FilterExpression> subs)
