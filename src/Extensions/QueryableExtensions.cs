@@ -578,6 +578,10 @@ public static class QueryableExtensions
         // Учитываем nullable типы
         var underlyingType = Nullable.GetUnderlyingType(targetType) ?? targetType;
 
+        // null в ключе читаем как значение по умолчанию, как его сортирует SortBuilder
+        if (element.ValueKind == JsonValueKind.Null)
+            return underlyingType.IsValueType ? Activator.CreateInstance(underlyingType) : null;
+
         // Обработка базовых типов напрямую
         if (underlyingType == typeof(int))
             return element.GetInt32();
@@ -833,7 +837,14 @@ public static class QueryableExtensions
             throw new InvalidOperationException($"Свойство '{fieldName}' не найдено в типе {typeof(T).Name}");
         }
 
-        var property = Expression.Property(param, propertyInfo);
+        Expression property = Expression.Property(param, propertyInfo);
+
+        // Nullable-поле сравниваем так же, как его сортирует SortBuilder: null как значение по умолчанию
+        var underlyingType = Nullable.GetUnderlyingType(property.Type);
+        if (underlyingType != null)
+        {
+            property = Expression.Coalesce(property, Expression.Default(underlyingType));
+        }
 
         // Получаем значение из ключа
         if (!keyDict.TryGetValue(fieldName, out var value))
@@ -922,7 +933,14 @@ public static class QueryableExtensions
             throw new InvalidOperationException($"Свойство '{fieldName}' не найдено в типе {typeof(T).Name}");
         }
 
-        var property = Expression.Property(param, propertyInfo);
+        Expression property = Expression.Property(param, propertyInfo);
+
+        // Nullable-поле сравниваем так же, как его сортирует SortBuilder: null как значение по умолчанию
+        var underlyingType = Nullable.GetUnderlyingType(property.Type);
+        if (underlyingType != null)
+        {
+            property = Expression.Coalesce(property, Expression.Default(underlyingType));
+        }
 
         // Получаем значение из ключа
         if (!keyDict.TryGetValue(fieldName, out var value))
