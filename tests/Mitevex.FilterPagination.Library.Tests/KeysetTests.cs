@@ -1,0 +1,49 @@
+using Mitevex.FilterPagination.Library.Extensions;
+using Mitevex.FilterPagination.Library.Models;
+
+namespace Mitevex.FilterPagination.Library.Tests
+{
+    public class KeysetTests
+    {
+        [Fact]
+        public async Task ForwardWalkOverNullableKeyFollowsSortAndStepsBack()
+        {
+            using var db = TestDb.Create();
+            var parameters = new PageQueryParameters { UseKeysetPagination = true, OrderBy = "Rating desc,Name", PageSize = 3 };
+            var pages = new List<PagedResponse<Item>>();
+            do
+            {
+                pages.Add(await db.Items.ApplyQueryAsync(parameters));
+                parameters.NextKey = pages[^1].NextKey;
+            } while (pages[^1].HasNext);
+
+            var expected = db.Items.ApplySort("Rating desc,Name").Select(i => i.Id).ToArray();
+            Assert.Equal(expected, pages.SelectMany(p => p.Items).Select(i => i.Id));
+            Assert.Equal(3, pages.Count);
+
+            parameters.NextKey = null;
+            parameters.PrevKey = pages[^1].PrevKey;
+            var back = await db.Items.ApplyQueryAsync(parameters);
+            Assert.Equal(pages[1].Items.Select(i => i.Id), back.Items.Select(i => i.Id));
+        }
+
+        [Fact]
+        public async Task PlainKeyWithProjection()
+        {
+            using var db = TestDb.Create();
+            var page = await db.Items.ApplyKeysetPaginationAsync(
+                new PageQueryParameters { OrderBy = "Name", PageSize = 2, NextKey = "Drill" }, i => i.Id);
+
+            Assert.Equal(new[] { 2, 3 }, page.Items);
+            Assert.Equal(("{\"Name\":\"Kite\"}", "{\"Name\":\"Hammer\"}"), (page.NextKey, page.PrevKey));
+        }
+
+        [Fact]
+        public async Task KeysetWithoutOrderByThrows()
+        {
+            using var db = TestDb.Create();
+
+            await Assert.ThrowsAsync<ArgumentException>(() => db.Items.ApplyKeysetPaginationAsync(new PageQueryParameters()));
+        }
+    }
+}
