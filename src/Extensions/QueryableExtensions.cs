@@ -846,6 +846,16 @@ public static class QueryableExtensions
             property = Expression.Coalesce(property, Expression.Default(underlyingType));
         }
 
+        // Для enum и bool нет операторов сравнения: enum сравниваем как его число, bool - как 1 / 0
+        if (property.Type.IsEnum)
+        {
+            property = Expression.Convert(property, Enum.GetUnderlyingType(property.Type));
+        }
+        else if (property.Type == typeof(bool))
+        {
+            property = Expression.Condition(property, Expression.Constant(1), Expression.Constant(0));
+        }
+
         // Получаем значение из ключа
         if (!keyDict.TryGetValue(fieldName, out var value))
         {
@@ -940,6 +950,16 @@ public static class QueryableExtensions
         if (underlyingType != null)
         {
             property = Expression.Coalesce(property, Expression.Default(underlyingType));
+        }
+
+        // Для enum и bool нет операторов сравнения: enum сравниваем как его число, bool - как 1 / 0
+        if (property.Type.IsEnum)
+        {
+            property = Expression.Convert(property, Enum.GetUnderlyingType(property.Type));
+        }
+        else if (property.Type == typeof(bool))
+        {
+            property = Expression.Condition(property, Expression.Constant(1), Expression.Constant(0));
         }
 
         // Получаем значение из ключа

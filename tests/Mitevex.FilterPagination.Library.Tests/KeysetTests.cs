@@ -5,11 +5,14 @@ namespace Mitevex.FilterPagination.Library.Tests
 {
     public class KeysetTests
     {
-        [Fact]
-        public async Task ForwardWalkOverNullableKeyFollowsSortAndStepsBack()
+        [Theory]
+        [InlineData("Rating desc,Name")]
+        [InlineData("Kind desc,Name")]
+        [InlineData("OnSale desc,Price")]
+        public async Task ForwardWalkFollowsSortAndStepsBack(string orderBy)
         {
             using var db = TestDb.Create();
-            var parameters = new PageQueryParameters { UseKeysetPagination = true, OrderBy = "Rating desc,Name", PageSize = 3 };
+            var parameters = new PageQueryParameters { UseKeysetPagination = true, OrderBy = orderBy, PageSize = 3 };
             var pages = new List<PagedResponse<Item>>();
             do
             {
@@ -17,7 +20,7 @@ namespace Mitevex.FilterPagination.Library.Tests
                 parameters.NextKey = pages[^1].NextKey;
             } while (pages[^1].HasNext);
 
-            var expected = db.Items.ApplySort("Rating desc,Name").Select(i => i.Id).ToArray();
+            var expected = db.Items.ApplySort(orderBy).Select(i => i.Id).ToArray();
             Assert.Equal(expected, pages.SelectMany(p => p.Items).Select(i => i.Id));
             Assert.Equal(3, pages.Count);
 

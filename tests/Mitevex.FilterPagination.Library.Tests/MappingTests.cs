@@ -22,10 +22,11 @@ namespace Mitevex.FilterPagination.Library.Tests
         [InlineData("cat eq 'Toys' and Price lt 30", true, new[] { 3, 4 })]
         [InlineData("cat eq 'Toys' or Price gt 40", false, new[] { 1, 3, 4, 5, 6 })]
         [InlineData("not (cat eq 'Tools' and Price gt 15)", false, new[] { 2, 3, 4, 6, 7 })]
+        [InlineData("Cat eq 'Toys' and TITLE contains 'l'", true, new[] { 4, 6 })]
         public async Task SeparatedFilterGivesRowsOfOriginal(string filter, bool extracted, int[] expected)
         {
             var result = FilterProcessor.Separate<Item>(new PageQueryParameters { Filter = filter, OrderBy = "Id" },
-                new Dictionary<string, string> { ["cat"] = "Category.Name" });
+                new Dictionary<string, string> { ["cat"] = "Category.Name", ["title"] = "Name" });
             using var db = TestDb.Create();
             var query = result.ComplexPredicate == null ? db.Items : db.Items.Where(result.ComplexPredicate);
             var page = await query.ApplyQueryAsync(result.CleanedParameters);

@@ -17,6 +17,7 @@ namespace Mitevex.FilterPagination.Library.Tests
         public decimal Price { get; set; }
         public int? Rating { get; set; }
         public Kind Kind { get; set; }
+        public bool OnSale { get; set; }
         public DateTime Created { get; set; }
         public Category? Category { get; set; }
     }
@@ -38,12 +39,12 @@ namespace Mitevex.FilterPagination.Library.Tests
             var toys = new Category { Name = "Toys" };
             db.Items.AddRange(
                 new Item { Id = 1, Name = "Saw", Price = 45m, Rating = 4, Kind = Kind.Tool, Created = new DateTime(2024, 1, 5), Category = tools },
-                new Item { Id = 2, Name = "Hammer", Price = 15m, Kind = Kind.Tool, Created = new DateTime(2024, 1, 8), Category = tools },
+                new Item { Id = 2, Name = "Hammer", Price = 15m, OnSale = true, Kind = Kind.Tool, Created = new DateTime(2024, 1, 8), Category = tools },
                 new Item { Id = 3, Name = "Kite", Price = 25m, Rating = 4, Kind = Kind.Toy, Created = new DateTime(2024, 2, 1), Category = toys },
-                new Item { Id = 4, Name = "Ball", Price = 8m, Rating = 5, Kind = Kind.Toy, Created = new DateTime(2024, 3, 10), Category = toys },
+                new Item { Id = 4, Name = "Ball", Price = 8m, Rating = 5, OnSale = true, Kind = Kind.Toy, Created = new DateTime(2024, 3, 10), Category = toys },
                 new Item { Id = 5, Name = "Drill", Price = 60m, Kind = Kind.Tool, Created = new DateTime(2024, 1, 20), Category = tools },
                 new Item { Id = 6, Name = "O'Neil doll", Price = 35m, Rating = 3, Kind = Kind.Toy, Created = new DateTime(2024, 8, 1), Category = toys },
-                new Item { Id = 7, Name = "puzzle", Price = 12.5m, Rating = 2, Kind = Kind.Toy, Created = new DateTime(2024, 5, 5) });
+                new Item { Id = 7, Name = "puzzle", Price = 12.5m, Rating = 2, OnSale = true, Kind = Kind.Toy, Created = new DateTime(2024, 5, 5) });
             db.SaveChanges();
             return db;
         }

@@ -205,7 +205,8 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                 {
                     // Builds a copy rather than renaming in place, since the same leaf may be
                     // referenced by the caller's parsed tree.
-                    if (propertyMap != null && propertyMap.TryGetValue(expr.PropertyName, out var columnName))
+                    // The map key is matched ignoring case, as the field was and as FilterMapper renames.
+                    if (propertyMap != null && propertyMap.TryGetValue(propertyMap.Keys.FirstOrDefault(k => StringComparer.OrdinalIgnoreCase.Equals(k, expr.PropertyName)) ?? expr.PropertyName, out var columnName))
                     {
                         var mapped = new FilterExpression
                         {
