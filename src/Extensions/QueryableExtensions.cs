@@ -837,24 +837,7 @@ public static class QueryableExtensions
             throw new InvalidOperationException($"Свойство '{fieldName}' не найдено в типе {typeof(T).Name}");
         }
 
-        Expression property = Expression.Property(param, propertyInfo);
-
-        // Nullable-поле сравниваем так же, как его сортирует SortBuilder: null как значение по умолчанию
-        var underlyingType = Nullable.GetUnderlyingType(property.Type);
-        if (underlyingType != null)
-        {
-            property = Expression.Coalesce(property, Expression.Default(underlyingType));
-        }
-
-        // Для enum и bool нет операторов сравнения: enum сравниваем как его число, bool - как 1 / 0
-        if (property.Type.IsEnum)
-        {
-            property = Expression.Convert(property, Enum.GetUnderlyingType(property.Type));
-        }
-        else if (property.Type == typeof(bool))
-        {
-            property = Expression.Condition(property, Expression.Constant(1), Expression.Constant(0));
-        }
+        var property = ToComparableKey(Expression.Property(param, propertyInfo));
 
         // Получаем значение из ключа
         if (!keyDict.TryGetValue(fieldName, out var value))
@@ -943,24 +926,7 @@ public static class QueryableExtensions
             throw new InvalidOperationException($"Свойство '{fieldName}' не найдено в типе {typeof(T).Name}");
         }
 
-        Expression property = Expression.Property(param, propertyInfo);
-
-        // Nullable-поле сравниваем так же, как его сортирует SortBuilder: null как значение по умолчанию
-        var underlyingType = Nullable.GetUnderlyingType(property.Type);
-        if (underlyingType != null)
-        {
-            property = Expression.Coalesce(property, Expression.Default(underlyingType));
-        }
-
-        // Для enum и bool нет операторов сравнения: enum сравниваем как его число, bool - как 1 / 0
-        if (property.Type.IsEnum)
-        {
-            property = Expression.Convert(property, Enum.GetUnderlyingType(property.Type));
-        }
-        else if (property.Type == typeof(bool))
-        {
-            property = Expression.Condition(property, Expression.Constant(1), Expression.Constant(0));
-        }
+        var property = ToComparableKey(Expression.Property(param, propertyInfo));
 
         // Получаем значение из ключа
         if (!keyDict.TryGetValue(fieldName, out var value))
@@ -1058,5 +1024,30 @@ public static class QueryableExtensions
         return Expression.OrElse(
             comparison,
             Expression.AndAlso(equalityComparison, restComparison));
+    }
+
+    /// <summary>
+    /// Приводит поле ключа к виду, в котором его можно сравнивать так же, как его сортирует SortBuilder.
+    /// </summary>
+    private static Expression ToComparableKey(Expression property)
+    {
+        // Nullable-поле сравниваем так же, как его сортирует SortBuilder: null как значение по умолчанию
+        var underlyingType = Nullable.GetUnderlyingType(property.Type);
+        if (underlyingType != null)
+        {
+            property = Expression.Coalesce(property, Expression.Default(underlyingType));
+        }
+
+        // Для enum и bool нет операторов сравнения: enum сравниваем как его число, bool - как 1 / 0
+        if (property.Type.IsEnum)
+        {
+            property = Expression.Convert(property, Enum.GetUnderlyingType(property.Type));
+        }
+        else if (property.Type == typeof(bool))
+        {
+            property = Expression.Condition(property, Expression.Constant(1), Expression.Constant(0));
+        }
+
+        return property;
     }
 }
