@@ -58,7 +58,8 @@ public static class QueryableExtensions
         if (!string.IsNullOrWhiteSpace(parameters.FullTextSearch) && !string.IsNullOrWhiteSpace(parameters.FullTextSearchField))
         {
             // Создаем выражение фильтра для полнотекстового поиска
-            var fullTextFilter = $"{parameters.FullTextSearchField} fts '{parameters.FullTextSearch}'";
+            // Кавычка в строке поиска удваивается, чтобы весь текст остался одним значением
+            var fullTextFilter = $"{parameters.FullTextSearchField} fts '{parameters.FullTextSearch.Replace("'", "''")}'";
 
             // Если также указан дополнительный фильтр, объединяем их через and
             if (!string.IsNullOrWhiteSpace(parameters.AdditionalFilter))
@@ -163,7 +164,8 @@ public static class QueryableExtensions
         if (!string.IsNullOrWhiteSpace(parameters.FullTextSearch) && !string.IsNullOrWhiteSpace(parameters.FullTextSearchField))
         {
             // Создаем выражение фильтра для полнотекстового поиска
-            var fullTextFilter = $"{parameters.FullTextSearchField} fts '{parameters.FullTextSearch}'";
+            // Кавычка в строке поиска удваивается, чтобы весь текст остался одним значением
+            var fullTextFilter = $"{parameters.FullTextSearchField} fts '{parameters.FullTextSearch.Replace("'", "''")}'";
 
             // Если также указан дополнительный фильтр, объединяем их через and
             if (!string.IsNullOrWhiteSpace(parameters.AdditionalFilter))
@@ -332,17 +334,12 @@ public static class QueryableExtensions
             indexOfMethod!,
             new Expression[] { searchTermConstant });
 
-        // Создаем выражение для создания кортежа (длина_строки, позиция_первого_вхождения)
-        var tupleConstructor = typeof(Tuple<int, int>).GetConstructor(new[] { typeof(int), typeof(int) });
-        var tupleExpression = Expression.New(
-            tupleConstructor!,
-            new Expression[] { propertyLength, indexOfCall });
+        // Создаем выражения для сортировки: сначала по длине строки, затем по позиции первого вхождения
+        var lengthExpression = Expression.Lambda<Func<T, int>>(propertyLength, parameter);
+        var indexOfExpression = Expression.Lambda<Func<T, int>>(indexOfCall, parameter);
 
-        // Создаем выражение для OrderBy с использованием кортежа для сортировки
-        var orderByExpression = Expression.Lambda<Func<T, Tuple<int, int>>>(tupleExpression, parameter);
-
-        // Применяем OrderBy с выражением для получения IOrderedQueryable<T>
-        return query.OrderBy(orderByExpression);
+        // Применяем OrderBy и ThenBy, которые провайдер переводит в SQL
+        return query.OrderBy(lengthExpression).ThenBy(indexOfExpression);
     }
 
     /// <summary>
@@ -367,6 +364,8 @@ public static class QueryableExtensions
         var orderFields = orderByExpression.Split(',')
             .Select(x => x.Trim())
             .Where(x => !string.IsNullOrEmpty(x))
+            // Поле с минусом впереди ("-Поле") сортируется по убыванию, как "Поле desc"
+            .Select(x => x.StartsWith('-') ? $"{x[1..]} desc" : x)
             .ToArray();
 
         if (orderFields.Length == 0)
@@ -390,7 +389,7 @@ public static class QueryableExtensions
         // Если ключ указан, применяем фильтр на основе ключа
         if (keyDict != null && keyDict.Count > 0)
         {
-            var filterExpression = BuildFilterExpression<T>(keyDict, orderFields, isBackward);
+            var filterExpression = BuildFilterExpression<T>(keyDict, orderFields, isBackward, parameters.CaseInsensitive);
             query = query.Where(filterExpression);
         }
 
@@ -561,9 +560,10 @@ public static class QueryableExtensions
                     };
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // В случае ошибки возвращаем null
+                // Ключ, который не удалось прочитать, - ошибка запроса, а не первая страница
+                throw new ArgumentException($"Не удалось прочитать ключ пагинации: {keyJson}", ex);
             }
         }
 
@@ -660,6 +660,8 @@ public static class QueryableExtensions
         var orderFields = orderByExpression.Split(',')
             .Select(x => x.Trim())
             .Where(x => !string.IsNullOrEmpty(x))
+            // Поле с минусом впереди ("-Поле") сортируется по убыванию, как "Поле desc"
+            .Select(x => x.StartsWith('-') ? $"{x[1..]} desc" : x)
             .ToArray();
 
         if (orderFields.Length == 0)
@@ -683,7 +685,7 @@ public static class QueryableExtensions
         // Если ключ указан, применяем фильтр на основе ключа
         if (keyDict != null && keyDict.Count > 0)
         {
-            var filterExpression = BuildFilterExpression<TSource>(keyDict, orderFields, isBackward);
+            var filterExpression = BuildFilterExpression<TSource>(keyDict, orderFields, isBackward, parameters.CaseInsensitive);
             query = query.Where(filterExpression);
         }
 
@@ -803,20 +805,20 @@ public static class QueryableExtensions
     /// Строит фильтр для keyset-пагинации на основе ключа и полей сортировки.
     /// </summary>
     private static Expression<Func<T, bool>> BuildFilterExpression<T>(
-        Dictionary<string, object> keyDict, string[] orderFields, bool isBackward)
+        Dictionary<string, object> keyDict, string[] orderFields, bool isBackward, bool caseInsensitive)
     {
         var parameter = Expression.Parameter(typeof(T), "x");
 
         if (orderFields.Length == 1)
         {
             // Простой случай: только одно поле для сортировки
-            return BuildSingleFieldFilter<T>(parameter, keyDict, orderFields[0], isBackward);
+            return BuildSingleFieldFilter<T>(parameter, keyDict, orderFields[0], isBackward, caseInsensitive);
         }
         else
         {
             // Сложный случай: несколько полей для сортировки - строим кортеж
             return Expression.Lambda<Func<T, bool>>(
-                BuildTupleComparison<T>(parameter, keyDict, orderFields, isBackward, 0),
+                BuildTupleComparison<T>(parameter, keyDict, orderFields, isBackward, caseInsensitive, 0),
                 parameter);
         }
     }
@@ -825,7 +827,7 @@ public static class QueryableExtensions
     /// Строит фильтр для одного поля сортировки.
     /// </summary>
     private static Expression<Func<T, bool>> BuildSingleFieldFilter<T>(
-        ParameterExpression param, Dictionary<string, object> keyDict, string orderField, bool isBackward)
+        ParameterExpression param, Dictionary<string, object> keyDict, string orderField, bool isBackward, bool caseInsensitive)
     {
         var parts = orderField.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var fieldName = parts[0];
@@ -837,7 +839,7 @@ public static class QueryableExtensions
             throw new InvalidOperationException($"Свойство '{fieldName}' не найдено в типе {typeof(T).Name}");
         }
 
-        var property = ToComparableKey(Expression.Property(param, propertyInfo));
+        var property = ToComparableKey(Expression.Property(param, propertyInfo), caseInsensitive);
 
         // Получаем значение из ключа
         if (!keyDict.TryGetValue(fieldName, out var value))
@@ -845,8 +847,8 @@ public static class QueryableExtensions
             throw new InvalidOperationException($"Значение ключа для поля '{fieldName}' не найдено.");
         }
 
-        // Преобразуем значение к нужному типу
-        if (value.GetType() != property.Type)
+        // Преобразуем значение к нужному типу; null строкового поля оставляем как есть
+        if (value != null && value.GetType() != property.Type)
         {
             try
             {
@@ -856,6 +858,12 @@ public static class QueryableExtensions
             {
                 throw new InvalidCastException($"Ошибка приведения значения ключа '{fieldName}' к типу {property.Type}. Значение: {value}", ex);
             }
+        }
+
+        // При регистронезависимой сортировке значение ключа сравниваем в нижнем регистре, как и поле
+        if (caseInsensitive && value is string text)
+        {
+            value = text.ToLower();
         }
 
         var constant = Expression.Constant(value, property.Type);
@@ -914,7 +922,7 @@ public static class QueryableExtensions
     /// Строит более сложное условие для нескольких полей сортировки с использованием лексикографического сравнения.
     /// </summary>
     private static Expression BuildTupleComparison<T>(
-        ParameterExpression param, Dictionary<string, object> keyDict, string[] orderFields, bool isBackward, int level)
+        ParameterExpression param, Dictionary<string, object> keyDict, string[] orderFields, bool isBackward, bool caseInsensitive, int level)
     {
         var parts = orderFields[level].Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var fieldName = parts[0];
@@ -926,7 +934,7 @@ public static class QueryableExtensions
             throw new InvalidOperationException($"Свойство '{fieldName}' не найдено в типе {typeof(T).Name}");
         }
 
-        var property = ToComparableKey(Expression.Property(param, propertyInfo));
+        var property = ToComparableKey(Expression.Property(param, propertyInfo), caseInsensitive);
 
         // Получаем значение из ключа
         if (!keyDict.TryGetValue(fieldName, out var value))
@@ -934,8 +942,8 @@ public static class QueryableExtensions
             throw new InvalidOperationException($"Значение ключа для поля '{fieldName}' не найдено.");
         }
 
-        // Преобразуем значение к нужному типу
-        if (value.GetType() != property.Type)
+        // Преобразуем значение к нужному типу; null строкового поля оставляем как есть
+        if (value != null && value.GetType() != property.Type)
         {
             try
             {
@@ -945,6 +953,12 @@ public static class QueryableExtensions
             {
                 throw new InvalidCastException($"Ошибка приведения значения ключа '{fieldName}' к типу {property.Type}. Значение: {value}", ex);
             }
+        }
+
+        // При регистронезависимой сортировке значение ключа сравниваем в нижнем регистре, как и поле
+        if (caseInsensitive && value is string text)
+        {
+            value = text.ToLower();
         }
 
         var constant = Expression.Constant(value, property.Type);
@@ -1018,7 +1032,7 @@ public static class QueryableExtensions
         }
 
         // Строим выражение для следующих полей
-        var restComparison = BuildTupleComparison<T>(param, keyDict, orderFields, isBackward, level + 1);
+        var restComparison = BuildTupleComparison<T>(param, keyDict, orderFields, isBackward, caseInsensitive, level + 1);
 
         // Комбинируем: (условие_для_текущего_поля) || (текущее_поле == ключ && условие_для_следующих_полей)
         return Expression.OrElse(
@@ -1029,7 +1043,7 @@ public static class QueryableExtensions
     /// <summary>
     /// Приводит поле ключа к виду, в котором его можно сравнивать так же, как его сортирует SortBuilder.
     /// </summary>
-    private static Expression ToComparableKey(Expression property)
+    private static Expression ToComparableKey(Expression property, bool caseInsensitive)
     {
         // Nullable-поле сравниваем так же, как его сортирует SortBuilder: null как значение по умолчанию
         var underlyingType = Nullable.GetUnderlyingType(property.Type);
@@ -1046,6 +1060,11 @@ public static class QueryableExtensions
         else if (property.Type == typeof(bool))
         {
             property = Expression.Condition(property, Expression.Constant(1), Expression.Constant(0));
+        }
+        // Строки при регистронезависимой сортировке SortBuilder сравнивает в нижнем регистре
+        else if (caseInsensitive && property.Type == typeof(string))
+        {
+            property = Expression.Call(property, typeof(string).GetMethod("ToLower", Type.EmptyTypes)!);
         }
 
         return property;

@@ -9,6 +9,7 @@ namespace Mitevex.FilterPagination.Library.Tests
         [InlineData("Rating desc,Name")]
         [InlineData("Kind desc,Name")]
         [InlineData("OnSale desc,Price")]
+        [InlineData("-Price")]
         public async Task ForwardWalkFollowsSortAndStepsBack(string orderBy)
         {
             using var db = TestDb.Create();
@@ -18,7 +19,7 @@ namespace Mitevex.FilterPagination.Library.Tests
             {
                 pages.Add(await db.Items.ApplyQueryAsync(parameters));
                 parameters.NextKey = pages[^1].NextKey;
-            } while (pages[^1].HasNext);
+            } while (pages[^1].HasNext && pages.Count < 4);
 
             var expected = db.Items.ApplySort(orderBy).Select(i => i.Id).ToArray();
             Assert.Equal(expected, pages.SelectMany(p => p.Items).Select(i => i.Id));
@@ -41,12 +42,28 @@ namespace Mitevex.FilterPagination.Library.Tests
             Assert.Equal(("{\"Name\":\"Kite\"}", "{\"Name\":\"Hammer\"}"), (page.NextKey, page.PrevKey));
         }
 
+        [Theory]
+        [InlineData("Name", "{\"Name\":null}", new[] { 4, 5, 2 })]
+        [InlineData("Name,Id", "{\"Name\":\"Saw\",\"Id\":1}", new[] { 7 })]
+        public async Task CaseInsensitiveNextKeyOfNullOrCaseTiedName(string orderBy, string nextKey, int[] expected)
+        {
+            using var db = TestDb.Create();
+            db.Items.Find(7)!.Name = "saw";
+            db.SaveChanges();
+            var page = await db.Items.ApplyKeysetPaginationAsync(
+                new PageQueryParameters { OrderBy = orderBy, CaseInsensitive = true, PageSize = 3, NextKey = nextKey });
+
+            Assert.Equal(expected, page.Items.Select(i => i.Id));
+        }
+
         [Fact]
-        public async Task KeysetWithoutOrderByThrows()
+        public async Task KeysetWithoutOrderByOrWithUnreadableKeyThrows()
         {
             using var db = TestDb.Create();
 
             await Assert.ThrowsAsync<ArgumentException>(() => db.Items.ApplyKeysetPaginationAsync(new PageQueryParameters()));
+            await Assert.ThrowsAsync<ArgumentException>(() => db.Items.ApplyKeysetPaginationAsync(
+                new PageQueryParameters { OrderBy = "Price", NextKey = "abc" }));
         }
     }
 }

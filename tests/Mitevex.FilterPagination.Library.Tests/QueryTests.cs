@@ -52,6 +52,8 @@ namespace Mitevex.FilterPagination.Library.Tests
         [InlineData("Name lt 'C'", false, new[] { 4 })]
         [InlineData("Name gt 's'", true, new[] { 1 })]
         [InlineData("Category.Name ne null", true, new[] { 1, 2, 3, 4, 5, 6 })]
+        [InlineData("(Name eq 'Kite :) and more' or Name eq 'Ball')", false, new[] { 4 })]
+        [InlineData("(not (Name contains 'a'))", false, new[] { 3, 5, 6, 7 })]
         public async Task FilterLanguageReturnsMatchingRows(string filter, bool caseInsensitive, int[] expected)
         {
             var ids = await Ids(new PageQueryParameters { Filter = filter, CaseInsensitiveFilter = caseInsensitive, OrderBy = "Id" });
@@ -68,6 +70,8 @@ namespace Mitevex.FilterPagination.Library.Tests
             {
                 Assert.Equal(new[] { 4, 7 }, await Ids(new PageQueryParameters { Filter = "Price le 12.5", OrderBy = "Id" }));
                 Assert.Equal(new[] { 2 }, await Ids(new PageQueryParameters { Filter = "Created eq '01/08/2024'" }));
+                var written = FilterWriter.Write(new FilterExpression { PropertyName = "Price", Operator = "le", Value = 12.5m });
+                Assert.Equal(new[] { 4, 7 }, await Ids(new PageQueryParameters { Filter = written, OrderBy = "Id" }));
             }
             finally
             {
@@ -88,6 +92,7 @@ namespace Mitevex.FilterPagination.Library.Tests
         [InlineData("(Name eq 'test') or (Value > 100))")]
         [InlineData("(Name eq 'test'")]
         [InlineData("Name eq")]
+        [InlineData("(Name eq 'test') AND (Value > 100)")]
         public void MalformedFilterThrows(string filter)
         {
             Assert.Throws<ArgumentException>(() => new FilterParser().Parse(filter));
@@ -130,15 +135,17 @@ namespace Mitevex.FilterPagination.Library.Tests
         }
 
 #pragma warning disable CS0618 // the legacy search properties are the job under test
-        [Fact]
-        public async Task LegacyFullTextSearchWithAdditionalFilter()
+        [Theory]
+        [InlineData("a", "Price lt 20", new[] { 2, 4 })]
+        [InlineData("O'Neil", "Price lt 50", new[] { 6 })]
+        public async Task LegacyFullTextSearchWithAdditionalFilter(string search, string additionalFilter, int[] expected)
         {
             var ids = await Ids(new PageQueryParameters
             {
-                FullTextSearch = "a", FullTextSearchField = "Name", AdditionalFilter = "Price lt 20", OrderBy = "Id"
+                FullTextSearch = search, FullTextSearchField = "Name", AdditionalFilter = additionalFilter, OrderBy = "Id"
             });
 
-            Assert.Equal(new[] { 2, 4 }, ids);
+            Assert.Equal(expected, ids);
         }
 
         [Fact]

@@ -86,10 +86,14 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                 return new FilterExpression();
 
             // Каждая закрывающая скобка должна иметь открывающую пару левее себя
+            // Скобки внутри кавычек относятся к значению и не считаются
             int depth = 0;
+            bool inQuotes = false;
             foreach (var c in filter)
             {
-                if (c == '(') depth++;
+                if (c == '\'') inQuotes = !inQuotes;
+                else if (inQuotes) continue;
+                else if (c == '(') depth++;
                 else if (c == ')' && --depth < 0)
                     throw new ArgumentException("Несбалансированные скобки в выражении фильтрации");
             }
@@ -102,9 +106,12 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                 // Scanning starts after the first "(" and ends one past the matching ")", so for
                 // "(a)" closingParenPos is 3.
                 int closingParenPos = 1;
+                inQuotes = false;
                 for (; balance > 0 && closingParenPos < filter.Length; closingParenPos++)
                 {
-                    if (filter[closingParenPos] == '(') balance++;
+                    if (filter[closingParenPos] == '\'') inQuotes = !inQuotes;
+                    else if (inQuotes) continue;
+                    else if (filter[closingParenPos] == '(') balance++;
                     else if (filter[closingParenPos] == ')') balance--;
                 }
 
@@ -143,6 +150,10 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                             }
                         };
                     }
+
+                    // Иной текст после группы - ошибка, а не отброшенное условие; пустые скобки в конце допустимы
+                    if (afterParen.Trim('(', ')', ' ').Length > 0)
+                        throw new ArgumentException("Некорректный формат фильтра");
                 }
                 
                 // Обычный разбор содержимого скобок
@@ -160,8 +171,8 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
                     };
                 }
 
-                // Разбираем простое выражение внутри скобок
-                return ParseComparison(innerFilter, caseInsensitive);
+                // Разбираем простое выражение или not (...) внутри скобок
+                return Parse(innerFilter, caseInsensitive);
             }
 
             // Разбираем логические выражения второго уровня (самый низкий приоритет)
@@ -273,10 +284,19 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             var currentPart = new StringBuilder();
             // Operators inside parentheses are not split on, so "(A and B) and C" gives two parts.
             int balance = 0; // Счетчик открытых скобок
+            bool inQuotes = false; // Внутри значения в кавычках
             int opLength = @operator.Length;
 
             for (int i = 0; i < filter.Length; i++)
             {
+                // Внутри кавычек ни скобки, ни операторы не ищем, просто добавляем символ
+                if (filter[i] == '\'') inQuotes = !inQuotes;
+                if (inQuotes)
+                {
+                    currentPart.Append(filter[i]);
+                    continue;
+                }
+
                 // Проверяем на открывающую скобку
                 if (filter[i] == '(')
                 {

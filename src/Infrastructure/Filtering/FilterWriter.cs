@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
@@ -66,7 +67,9 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
             if (value is DateTimeOffset dto) return $"'{dto:O}'";
             // Lower case so it matches the literal true/false tokens rather than True/False.
             if (value is bool b) return b.ToString().ToLower();
-            return value.ToString() ?? "";
+            // Numbers are written with the invariant culture, so a decimal separator is a dot, as
+            // ExpressionBuilder reads it.
+            return Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
         }
     }
 }

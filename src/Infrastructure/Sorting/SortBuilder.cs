@@ -26,13 +26,15 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Sorting
 
             // Разбираем строку параметров сортировки на отдельные поля и их направления
             // Формат: "field1 direction,field2 direction" или просто "field1,field2"
-            // По умолчанию направление - "asc" (по возрастанию)
+            // По умолчанию направление - "asc" (по возрастанию); "-field" - то же, что "field desc"
             var sortFields = orderBy.Split(',')
                 .Select(p => p.Trim())
+                .Where(p => !string.IsNullOrEmpty(p))
+                .Select(p => p.StartsWith('-') ? $"{p[1..]} desc" : p)
                 .Select(p => new
                 {
-                    Name = p.Split(' ')[0],
-                    Direction = p.Split(' ').Length > 1 ? p.Split(' ')[1].ToLower() : "asc"
+                    Name = p.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0],
+                    Direction = p.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length > 1 ? p.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1].ToLower() : "asc"
                 })
                 .ToList();
 

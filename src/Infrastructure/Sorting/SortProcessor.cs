@@ -53,9 +53,11 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Sorting
             var sortFields = parameters.OrderBy.Split(',')
                 .Select(p => p.Trim())
                 .Where(p => !string.IsNullOrEmpty(p))
+                // "-field" is read as "field desc", as SortBuilder reads it.
+                .Select(p => p.StartsWith('-') ? $"{p[1..]} desc" : p)
                 .Select(p =>
                 {
-                    // Unlike SortBuilder, repeated spaces are dropped here, so "Name  desc" still
+                    // As in SortBuilder, repeated spaces are dropped here, so "Name  desc" still
                     // yields a direction.
                     var parts = p.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     return new
