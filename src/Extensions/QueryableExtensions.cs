@@ -502,12 +502,12 @@ public static class QueryableExtensions
         // Сначала пробуем десериализовать как JSON
         try
         {
-            var jsonElement = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(keyJson);
-            if (jsonElement == null)
+            var jsonDict = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(keyJson);
+            if (jsonDict == null)
                 return null;
 
             var dict = new Dictionary<string, object>();
-            foreach (var kvp in jsonElement)
+            foreach (var kvp in jsonDict)
             {
                 // Находим соответствующее поле для получения типа
                 var propertyInfo = typeof(T).GetProperty(kvp.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);

@@ -230,16 +230,16 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
         {
             // Splits on single spaces, so a double space creates empty parts and shifts the
             // operator position.
-            var parts2 = filter.Split(' ');
+            var parts = filter.Split(' ');
             
             // Needs at least property, operator and value; "Name eq" throws.
-            if (parts2.Length < 3)
+            if (parts.Length < 3)
                 throw new ArgumentException("Некорректный формат фильтра");
 
-            var propertyName = parts2[0];
-            var @operator = parts2[1];
+            var propertyName = parts[0];
+            var @operator = parts[1];
             // Remaining words are rejoined, so quoted values may contain spaces, e.g. 'New York'.
-            var value = string.Join(" ", parts2.Skip(2));
+            var value = string.Join(" ", parts.Skip(2));
 
             // Убираем кавычки из значения
             if (value.StartsWith("'") && value.EndsWith("'"))

@@ -103,10 +103,10 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
 
             if (!string.IsNullOrWhiteSpace(parameters.Filter))
             {
-                var ftspecificExpr = parser.Parse(parameters.Filter, caseInsensitive);
-                if (ftspecificExpr != null)
+                var filterExpr = parser.Parse(parameters.Filter, caseInsensitive);
+                if (filterExpr != null)
                 {
-                    expressions.Add(ftspecificExpr);
+                    expressions.Add(filterExpr);
                 }
             }
 
