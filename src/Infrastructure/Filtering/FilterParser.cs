@@ -251,7 +251,7 @@ namespace Mitevex.FilterPagination.Library.Infrastructure.Filtering
 
             // Проверяем, является ли значение строкой "null" (без учета регистра)
             // В этом случае возвращаем значение null для правильной фильтрации
-            if (value.ToString()?.ToLower() == "null")
+            if (value.ToLower() == "null")
             {
                 // Both quoted and bare null become a real null value here.
                 return new FilterExpression
