@@ -885,15 +885,15 @@ public static class QueryableExtensions
                 // Прямое направление движения: для сортировки по убыванию ищем элементы "меньше" ключа,
                 // для сортировки по возрастанию - элементы "больше" ключа
                 comparison = isDesc
-                    ? Expression.LessThan(compareResult, Expression.Constant(0))  // Для по_убыванию: <0 значит меньше ключа
-                    : Expression.GreaterThan(compareResult, Expression.Constant(0)); // Для по_возрастанию: >0 значит больше ключа
+                    ? Expression.LessThan(compareResult, Expression.Constant(0))  // Для desc: <0 значит меньше ключа
+                    : Expression.GreaterThan(compareResult, Expression.Constant(0)); // Для asc: >0 значит больше ключа
             }
             else
             {
                 // Обратное направление движения (нажали "назад"): инвертируем все
                 comparison = isDesc
-                    ? Expression.GreaterThan(compareResult, Expression.Constant(0))  // Для по_убыванию: >0 значит больше ключа при обратном движении
-                    : Expression.LessThan(compareResult, Expression.Constant(0));    // Для по_возрастанию: <0 значит меньше ключа при обратном движении
+                    ? Expression.GreaterThan(compareResult, Expression.Constant(0))  // Для desc: >0 значит больше ключа при обратном движении
+                    : Expression.LessThan(compareResult, Expression.Constant(0));    // Для asc: <0 значит меньше ключа при обратном движении
             }
         }
         else
